@@ -35,7 +35,8 @@ static class RustDesk {
                 return 1;
             }
             var names = new[] { "host", "relay", "key", "api" };
-            if (config == null || names.Any(name => !(config.ContainsKey(name) && config[name] is string)))
+            if (config == null ||
+                    names.Any(name => !(config.ContainsKey(name) && config[name] is string)))
                 return 1;
             options["custom-rendezvous-server"] = (string)config["host"];
             options["relay-server"] = (string)config["relay"];
