@@ -34,14 +34,14 @@ static class RustDesk {
                 Console.Error.WriteLine(error.Message);
                 return 1;
             }
-            var names = new[] { "host", "relay", "key", "api" };
+            var names = new Dictionary<string, string> {
+                { "host", "custom-rendezvous-server" }, { "relay", "relay-server" },
+                { "key", "key" }, { "api", "api-server" }
+            };
             if (config == null ||
-                    names.Any(name => !(config.ContainsKey(name) && config[name] is string)))
+                    names.Keys.Any(name => !(config.ContainsKey(name) && config[name] is string)))
                 return 1;
-            options["custom-rendezvous-server"] = (string)config["host"];
-            options["relay-server"] = (string)config["relay"];
-            options["key"] = (string)config["key"];
-            options["api-server"] = (string)config["api"];
+            foreach (var pair in names) options[pair.Value] = (string)config[pair.Key];
         } else {
             Console.Error.WriteLine("Unknown command.");
             return 2;

@@ -14,6 +14,7 @@ public class LauncherTests : IDisposable {
     static readonly string SignedClient = Path.Combine(
         Environment.GetEnvironmentVariable("ProgramW6432"), "RustDesk", "RustDesk.exe");
     const string ServiceKey = @"SYSTEM\CurrentControlSet\Services\RustDesk";
+    static readonly Action<string> Ignore = message => { };
     readonly string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
     readonly Dictionary<string, string> saved = new Dictionary<string, string>();
 
@@ -67,9 +68,8 @@ public class LauncherTests : IDisposable {
     [Fact]
     public void ConfigureRefusesAnUnsignedClientAndASecondConfigurator() {
         CopyClient(typeof(Launcher).Assembly.Location);
-        Action<string> ignore = message => { };
         Assert.Equal("Windows no validó la firma del cliente instalado.",
-            Refusal(() => CallPrivate("Configure", ignore)));
+            Refusal(() => CallPrivate("Configure", Ignore)));
 
         using (var held = new ManualResetEvent(false))
         using (var done = new ManualResetEvent(false)) {
@@ -84,7 +84,7 @@ public class LauncherTests : IDisposable {
             held.WaitOne();
             try {
                 Assert.Equal("Ya hay un configurador de RustDesk en ejecución.",
-                    Refusal(() => CallPrivate("Configure", ignore)));
+                    Refusal(() => CallPrivate("Configure", Ignore)));
             } finally {
                 done.Set();
                 holder.Join();
@@ -96,9 +96,8 @@ public class LauncherTests : IDisposable {
     public void ConfigureRefusesToInstallOnAnotherArchitecture() {
         SetVariable("PROCESSOR_ARCHITEW6432", null);
         SetVariable("PROCESSOR_ARCHITECTURE", "x86");
-        Action<string> ignore = message => { };
         Assert.Equal("La instalación automática está disponible para Windows x64 y ARM64.",
-            Refusal(() => CallPrivate("Configure", ignore)));
+            Refusal(() => CallPrivate("Configure", Ignore)));
     }
 
     [Fact]
